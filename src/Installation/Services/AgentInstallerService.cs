@@ -468,7 +468,7 @@ public class AgentInstallerService(
 		.FirstOrDefault()!;
  }
 
- private string ConstructAppImageName(NuGet.Versioning.SemanticVersion version,
+ private string ConstructAppImageName(SemanticVersion version,
   string architecture)
  {
   return $"BrinefenAgent-{architecture}-{version}.AppImage";
@@ -531,6 +531,7 @@ public class AgentInstallerService(
    // Write to file
    await using var fileStream = File.Create(tmpAppImagePath);
    await response.Content.CopyToAsync(fileStream, cancellationToken);
+   await fileStream.FlushAsync(cancellationToken);
 
    var fileInfo = new FileInfo(tmpAppImagePath);
    Log.Information("AppImage downloaded: {Path} ({Size} bytes)", tmpAppImagePath, fileInfo.Length);
@@ -592,6 +593,7 @@ public class AgentInstallerService(
 
    await using var fileStream = File.Create(nupkgPath);
    await response.Content.CopyToAsync(fileStream, cancellationToken);
+   await fileStream.FlushAsync(cancellationToken);
 
     var fileInfo = new FileInfo(nupkgPath);
     Log.Information("Nupkg package pre-downloaded: {Path} ({Size} bytes)", nupkgPath, fileInfo.Length);

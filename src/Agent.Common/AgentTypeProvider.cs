@@ -1,0 +1,6 @@
+namespace Agent.Common.Configuration;
+
+public class AgentTypeProvider
+{
+    public string AgentType => "Linux";
+}
