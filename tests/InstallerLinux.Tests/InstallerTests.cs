@@ -86,7 +86,13 @@ public class InstallerTests : IDisposable
         Assert.True(File.Exists(Root + "/apps/brinefen-agent.pid"));
         Assert.Equal(ExitCode.AlreadyInstalled, server.Install("good-token").Exit);
 
+        // A script that another user left in the shared temp folder is neither run nor changed by uninstall.
+        var leftover = Path.Combine(Path.GetTempPath(), "brinefen-uninstall-temp.sh");
+        File.WriteAllText(leftover, "#!/bin/sh\necho left\n");
+        Run("chown", "65534", leftover);
         Assert.Equal(ExitCode.Success, Installer("uninstall").Exit);
+        Assert.Equal("#!/bin/sh\necho left\n", File.ReadAllText(leftover));
+        File.Delete(leftover);
         string[] installed = [Root, "/usr/bin/brinefen", "/usr/local/bin/brinefen", "/etc/systemd/system/brinefen.service",
             "/etc/xdg/autostart/brinefen-app.desktop", "/var/tmp/velopack/BrinefenAgent"];
         Assert.All(installed, path => Assert.False(Path.Exists(path), path));

@@ -279,7 +279,7 @@ public class AgentInstallerService(
      }, cancellationToken);
 
     // Create a temporary script file
-    tempScriptPath = Path.Combine(Path.GetTempPath(), "brinefen-uninstall-temp.sh");
+    tempScriptPath = Path.GetTempFileName();
 
     await File.WriteAllTextAsync(tempScriptPath, uninstallScriptContent, cancellationToken);
     RunCommand("chmod", $"755 {tempScriptPath}");
