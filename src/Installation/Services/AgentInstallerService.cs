@@ -86,7 +86,7 @@ public class AgentInstallerService(
    catch (Exception ex)
    {
     Log.Fatal(ex, "Failed to register agent");
-    return null!;
+    return null;
    }
  }
 
@@ -103,7 +103,7 @@ public class AgentInstallerService(
 
 	  var effectiveOsType = osInfo.Type;
 
-	  if (osInfo is OsInfo { IsFamilyCompatible: true })
+	  if (osInfo.IsFamilyCompatible)
 	  {
 		  // OS is compatible but not officially supported
 		  if (!options.SkipOsCheck)
@@ -159,10 +159,10 @@ public class AgentInstallerService(
    await CreateDirectoriesAsync();
 
    var endpointService = new EndpointConfigService(Log.Logger, _environment, FileSystemTools.Default);
-   ((Brinefen.Agent.Configuration.Services.ConfigServiceBase<EndpointConfig>)endpointService).Initialize();
+   endpointService.Initialize();
 
    var downloadResult = await DownloadLatestAppImageAsync(endpointService.UpdateServerUrl, _environment.DownloadPath, cancellationToken);
-   if (downloadResult == null!)
+   if (downloadResult == null)
    {
     Log.Error("Failed to download AppImage.");
     return ExitCode.SetupError;

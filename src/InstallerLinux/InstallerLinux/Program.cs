@@ -65,7 +65,7 @@ namespace Installer
 
             return Host.CreateDefaultBuilder(args)
                 .UseServiceProviderFactory(new Autofac.Extensions.DependencyInjection.AutofacServiceProviderFactory())
-                .ConfigureContainer<Autofac.ContainerBuilder>(builder =>
+                .ConfigureContainer<ContainerBuilder>(builder =>
                 {
                     builder.RegisterLogger(autowireProperties: false);
                     builder.RegisterInstance(environment).As<IEnvironmentLinux>().SingleInstance();
@@ -79,7 +79,7 @@ namespace Installer
                     builder.RegisterType<OsDetectionService>().As<IOsDetectionService>().SingleInstance();
                     builder.RegisterType<ProcessService>().As<IProcessService>().SingleInstance();
                     builder.RegisterType<ProcessService>().As<IPosixProcessService>().SingleInstance();
-                    builder.RegisterType<Brinefen.Agent.IO.Tools.FileSystemTools>().As<IFileSystemTools>().AsSelf().SingleInstance();
+                    builder.RegisterType<FileSystemTools>().As<IFileSystemTools>().AsSelf().SingleInstance();
                     builder.RegisterType<HostnameService>().As<IHostnameService>().SingleInstance();
                     builder.RegisterType<ComputerUuidService>().As<IComputerUuidService>().SingleInstance();
                     builder.RegisterType<EndpointConfigService>().As<IEndpointConfig>().SingleInstance()
