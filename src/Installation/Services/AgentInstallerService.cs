@@ -402,13 +402,12 @@ public class AgentInstallerService(
  private string GetCurrentArchitecture()
  {
   var architecture = RuntimeInformation.ProcessArchitecture;
-  var arch = architecture switch
+  return architecture switch
   {
    Architecture.X64 => "x64",
    Architecture.Arm64 => "arm64",
    _ => throw new PlatformNotSupportedException($"Unsupported architecture: {architecture}")
   };
-  return arch;
  }
 
  private async Task<VelopackAssetFeed> FetchReleasesAsync(string updateUrl, string channel, CancellationToken cancellationToken = default)
