@@ -115,7 +115,7 @@ public class AgentInstallerService(
 			  return ExitCode.UnsupportedOs;
 		  }
 
-		  // Override OS check - loggign security disclaimers
+		  // Override OS check - logging security disclaimers
 		  Log.Warning("*** UNSUPPORTED OS OVERRIDE ACTIVE ***");
 		  Log.Warning("This distribution is not officially supported by Brinefen RMM Agent.");
 		  Log.Warning("Proceeding in compatibility mode for the {CompatibleType} family because --skip-os-check was specified.", effectiveOsType);
@@ -149,9 +149,9 @@ public class AgentInstallerService(
     return ExitCode.NoPrivileges;
    }
 
-   var dependenciesInstalltionResult = await InstallDependenciesAsync(effectiveOsType, cancellationToken);
+   var dependenciesInstallationResult = await InstallDependenciesAsync(effectiveOsType, cancellationToken);
 
-   if (dependenciesInstalltionResult.IsFailure)
+   if (dependenciesInstallationResult.IsFailure)
    {
     return ExitCode.UnsupportedOs;
    }
@@ -690,7 +690,7 @@ public class AgentInstallerService(
    {
     Log.Information("Creating wrapper script: {Script}", script);
 
-    var desktopAppContent = await CreateFromTemplateAsync(script,new Dictionary<string, string>
+    var scriptContent = await CreateFromTemplateAsync(script,new Dictionary<string, string>
     {
         { "APP_IMAGE_PATH", _environment.HostApplicationPath },
         { "PIDFILE_PATH", _environment.ApplicationsRootPath },
@@ -699,7 +699,7 @@ public class AgentInstallerService(
 
     var wrapperScriptPath = Path.Combine(_environment.BinPath, script);
 
-    await File.WriteAllTextAsync(wrapperScriptPath, desktopAppContent, ct);
+    await File.WriteAllTextAsync(wrapperScriptPath, scriptContent, ct);
     RunCommand("chmod", $"755 {wrapperScriptPath}");
 
     Log.Information("Wrapper script created at: {WrapperScriptPath}", wrapperScriptPath);
